@@ -264,7 +264,7 @@ settings.ExecutableScanPattern);
 
 				debug = "Create the Windows Installer object";
 				//Create the Windows Installer object 
-				var installer = (Installer)Activator.CreateInstance(Type.GetTypeFromProgID("WindowsInstaller.Installer"));
+				var installer = (Installer)Microsoft.VisualBasic.Interaction.CreateObject("WindowsInstaller.Installer");
 
 				debug = "Open the MSI";
 				//Open the template MSI database for modification 
@@ -449,7 +449,7 @@ settings.ExecutableScanPattern);
 			{
 				// The COM database is released and finalizers are run before the temp files are
 				// deleted, since open stream handles could block deletion.
-				if (database != null)
+				if (database != null && System.Runtime.InteropServices.Marshal.IsComObject(database))
 				{
 					System.Runtime.InteropServices.Marshal.FinalReleaseComObject(database);
 				}
