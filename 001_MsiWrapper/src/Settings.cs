@@ -73,7 +73,6 @@ namespace MsiWrapper
 		{
 			XElement root = XDocument.Load(fileName).Root;
 			Func<string, string, string> get = (tag, attribute) => (string)root.Element(tag)?.Attribute(attribute);
-			Func<string, string, bool> getBool = (tag, attribute) => !string.IsNullOrEmpty(get(tag, attribute)) && bool.Parse(get(tag, attribute));
 
 			var settings = new Settings();
 			settings.folder = Path.GetDirectoryName(Path.GetFullPath(fileName));
@@ -81,7 +80,7 @@ namespace MsiWrapper
 			settings.ExecutablePattern = get("Executable", "Pattern");
 			settings.ExecutableScanMethod = GetEnum<ExecutableScanMethodMode>(get("Executable", "ScanMethod"));
 			settings.ExecutableScanPattern = get("Executable", "ScanPattern");
-			settings.IncludeFiles = getBool("Executable", "IncludeFiles");
+			settings.IncludeFiles = GetBool(get("Executable", "IncludeFiles"));
 			settings.ElevateExecutable.Mode = GetEnum<ElevateExecutableMode>(get("Executable", "Elevate"));
 			settings.MsiFileName = get("Output", "FileName");
 			settings.MsiFileNamePattern = get("Output", "Pattern");
@@ -100,7 +99,7 @@ namespace MsiWrapper
 			settings.ApplicationIdList = get("Product", "ApplicationIds");
 			settings.PerUser = GetEnum<PerUserMode>(get("Installation", "PerUser"));
 			settings.InstallPrivileges = GetEnum<InstallPrivilegesMode>(get("Installation", "InstallPrivileges"));
-			settings.Impersonate = getBool("Installation", "Impersonate");
+			settings.Impersonate = GetBool(get("Installation", "Impersonate"));
 			settings.CompressionLevel = GetEnum<CompressionLevelMode>(get("Installation", "CompressionLevel"));
 			settings.InstallSuccessCodes = get("Installation", "SuccessCodes");
 			settings.RunBeforeInstall = get("Installation", "RunBeforeInstall");
@@ -116,6 +115,11 @@ namespace MsiWrapper
 			settings.UILevelReducedUninstallArguments = get("Uninstall", "UILevelReduced");
 			settings.UILevelFullUninstallArguments = get("Uninstall", "UILevelFull");
 			return settings;
+		}
+
+		static bool GetBool(string value)
+		{
+			return !string.IsNullOrEmpty(value) && bool.Parse(value);
 		}
 
 		static T GetEnum<T>(string value) where T : struct
