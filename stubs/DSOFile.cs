@@ -30,9 +30,7 @@ namespace DSOFile
 
 		public void Open(string fileName, bool readOnly, dsoFileOpenOptions options)
 		{
-			IntPtr error;
-			database = LibMsi.libmsi_database_new(fileName, readOnly ? 1 : LibMsi.Transact, null, out error);
-			LibMsi.Check(error);
+			database = LibMsi.OpenDatabase(fileName, readOnly ? 1 : LibMsi.Transact);
 		}
 
 		public void Save()
@@ -52,8 +50,7 @@ namespace DSOFile
 			LibMsi.libmsi_summary_info_persist(summaryInfo, out error);
 			LibMsi.Check(error);
 			LibMsi.g_object_unref(summaryInfo);
-			LibMsi.libmsi_database_commit(database, out error);
-			LibMsi.Check(error);
+			LibMsi.Commit(database);
 		}
 
 		public void Close(bool saveBeforeClose)

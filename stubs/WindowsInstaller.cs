@@ -30,9 +30,7 @@ namespace WindowsInstaller
 
 		internal Database(string path)
 		{
-			IntPtr error;
-			Handle = LibMsi.libmsi_database_new(path, LibMsi.Transact, null, out error);
-			LibMsi.Check(error);
+			Handle = LibMsi.OpenDatabase(path, LibMsi.Transact);
 		}
 
 		~Database()
@@ -53,9 +51,7 @@ namespace WindowsInstaller
 
 		public void Commit()
 		{
-			IntPtr error;
-			LibMsi.libmsi_database_commit(Handle, out error);
-			LibMsi.Check(error);
+			LibMsi.Commit(Handle);
 		}
 	}
 
@@ -125,6 +121,21 @@ namespace WindowsInstaller
 		internal static extern bool libmsi_summary_info_persist(IntPtr summaryInfo, out IntPtr error);
 		[DllImport("libgobject-2.0.so.0")]
 		internal static extern void g_object_unref(IntPtr instance);
+
+		internal static IntPtr OpenDatabase(string path, uint flags)
+		{
+			IntPtr error;
+			IntPtr database = libmsi_database_new(path, flags, null, out error);
+			Check(error);
+			return database;
+		}
+
+		internal static void Commit(IntPtr database)
+		{
+			IntPtr error;
+			libmsi_database_commit(database, out error);
+			Check(error);
+		}
 
 		internal static void Check(IntPtr error)
 		{

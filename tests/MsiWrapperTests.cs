@@ -64,10 +64,15 @@ namespace MsiWrapper.Tests
 			}
 		}
 
+		static string Export(string msi, string table)
+		{
+			return Run("msiinfo", "export \"" + msi + "\" " + table);
+		}
+
 		static Dictionary<string, string> Properties(string msi)
 		{
-			return Run("msiinfo", "export \"" + msi + "\" Property").Split('\n').Skip(3).Where(line => line.Contains('\t'))
-				.ToDictionary(line => line.Split('\t')[0], line => line.Split('\t')[1].TrimEnd('\r'));
+			return Export(msi, "Property").Split('\n').Skip(3).Select(line => line.Split('\t')).Where(row => row.Length > 1)
+				.ToDictionary(row => row[0], row => row[1].TrimEnd('\r'));
 		}
 
 		static string Cabinet(string msi)
@@ -102,9 +107,9 @@ namespace MsiWrapper.Tests
 			Assert.False(properties.ContainsKey("ARPCONTACT"));
 			Assert.False(properties.ContainsKey("ARPPRODUCTICON"));
 			Assert.False(properties.ContainsKey("BZ.INSTALL_SUCCESS_CODES"));
-			Assert.Equal(2, Run("msiinfo", "export \"" + msi + "\" Upgrade").Split('\n').Count(line => line.StartsWith(UpgradeCode)));
-			Assert.Equal(2, Run("msiinfo", "export \"" + msi + "\" CustomAction").Split('\n').Count(line => line.Contains("\t3073\t")));
-			Assert.Contains("\t-1\t", Run("msiinfo", "export \"" + msi + "\" Registry"));
+			Assert.Equal(2, Export(msi, "Upgrade").Split('\n').Count(line => line.StartsWith(UpgradeCode)));
+			Assert.Equal(2, Export(msi, "CustomAction").Split('\n').Count(line => line.Contains("\t3073\t")));
+			Assert.Contains("\t-1\t", Export(msi, "Registry"));
 			Assert.StartsWith("setup.exe ", Cabinet(msi));
 			string summary = Run("msiinfo", "suminfo \"" + msi + "\"");
 			Assert.Contains("Title: O'Brien Tool 1.2.3\n", summary);
@@ -183,9 +188,9 @@ namespace MsiWrapper.Tests
 			Assert.Equal("EARLY", properties["BZ.INSTALLMODE"]);
 			Assert.False(properties.ContainsKey("ALLUSERS"));
 			Assert.Equal("ProductIcon", properties["ARPPRODUCTICON"]);
-			Assert.Contains("ProductIcon\tIcon.ProductIcon", Run("msiinfo", "export \"" + msi + "\" Icon"));
+			Assert.Contains("ProductIcon\tIcon.ProductIcon", Export(msi, "Icon"));
 			Assert.NotEmpty(Run("sh", string.Format("-c \"msiinfo extract '{0}' Icon.ProductIcon | base64\"", msi)));
-			Assert.Equal(2, Run("msiinfo", "export \"" + msi + "\" CustomAction").Split('\n').Count(line => line.Contains("\t1025\t")));
+			Assert.Equal(2, Export(msi, "CustomAction").Split('\n').Count(line => line.Contains("\t1025\t")));
 			Assert.Contains("Source: 12 ", Run("msiinfo", "suminfo \"" + msi + "\""));
 			string cabinet = Cabinet(msi);
 			Assert.Contains("setup.exe ", cabinet);
