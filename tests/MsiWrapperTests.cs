@@ -191,7 +191,7 @@ namespace MsiWrapper.Tests
 			Assert.Contains("ProductIcon\tIcon.ProductIcon", Export(msi, "Icon"));
 			Assert.NotEmpty(Run("sh", string.Format("-c \"msiinfo extract '{0}' Icon.ProductIcon | base64\"", msi)));
 			Assert.Equal(2, Export(msi, "CustomAction").Split('\n').Count(line => line.Contains("\t1025\t")));
-			Assert.Contains("Source: 12 ", Run("msiinfo", "suminfo \"" + msi + "\""));
+			Assert.Contains("Source: 10 ", Run("msiinfo", "suminfo \"" + msi + "\""));
 			string cabinet = Cabinet(msi);
 			Assert.Contains("setup.exe ", cabinet);
 			Assert.Contains("sub\\data.txt ", cabinet);

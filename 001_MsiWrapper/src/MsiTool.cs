@@ -195,12 +195,12 @@ settings.ExecutableScanPattern);
 				string comments = settings.Comments;
 				o.SummaryProperties.Comments = comments;
 
-				// 2 is stored as the base word count, and 10 is added only when InstallPrivileges
-				// is Highest, giving 12.
+				// 2 (compressed) is stored as the base word count, and 8 (elevated privileges not
+				// required) is added only when InstallPrivileges is Highest, giving 10.
 				int msiVersion = 2;
 				if (settings.InstallPrivileges == Settings.InstallPrivilegesMode.Highest)
 				{
-					msiVersion += 10;
+					msiVersion += 8;
 				}
 				o.SummaryProperties.WordCount = msiVersion;
 

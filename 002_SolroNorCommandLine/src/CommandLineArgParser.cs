@@ -49,9 +49,9 @@ namespace SolroNor.CommandLine
                 
                 if (!caseSensitive)
                 {
-                    // Lower-casing with the current culture means the same argument can map to
-                    // different keys on machines with different culture settings.
-                    key = key.ToLower(CultureInfo.CurrentCulture);
+                    // Lower-casing with the invariant culture maps the same argument to the same
+                    // key whatever the machine's culture settings.
+                    key = key.ToLower(CultureInfo.InvariantCulture);
                 }
 
                 // A duplicate, including one differing only in case when caseSensitive is false,
