@@ -182,30 +182,29 @@ settings.ExecutableScanPattern);
 				Console.WriteLine("Modify file properties...");
 				// Summary properties are written only after PatchMsi has committed and released
 				// the database, so the two writers never hold the file at once.
-				DSOFile.OleDocumentPropertiesClass o = new OleDocumentPropertiesClass();
-				o.Open(tempMsiFileName, false, dsoFileOpenOptions.dsoOptionDefault);
-				o.SummaryProperties.Author = settings.Manufacturer;
-				o.SummaryProperties.Company = settings.Manufacturer;
-				o.SummaryProperties.Title = string.Format("{0} {1}", settings.ProductName, settings.ProductVersion);
-				o.SummaryProperties.Subject = settings.ProductName;
-				o.SummaryProperties.ApplicationName = string.Format("{0} ({1})", AssemblyInformation.Attributes.GetProduct(), AssemblyInformation.Attributes.GetVersion());
+				DSOFile.OleDocumentPropertiesClass document = new OleDocumentPropertiesClass();
+				document.Open(tempMsiFileName, false, dsoFileOpenOptions.dsoOptionDefault);
+				document.SummaryProperties.Author = settings.Manufacturer;
+				document.SummaryProperties.Company = settings.Manufacturer;
+				document.SummaryProperties.Title = string.Format("{0} {1}", settings.ProductName, settings.ProductVersion);
+				document.SummaryProperties.Subject = settings.ProductName;
+				document.SummaryProperties.ApplicationName = string.Format("{0} ({1})", AssemblyInformation.Attributes.GetProduct(), AssemblyInformation.Attributes.GetVersion());
 				// A new braced upper-case GUID on every build, so no two built packages share a
 				// revision number.
-				o.SummaryProperties.RevisionNumber = Guid.NewGuid().ToString("B").ToUpper();
-				string comments = settings.Comments;
-				o.SummaryProperties.Comments = comments;
+				document.SummaryProperties.RevisionNumber = Guid.NewGuid().ToString("B").ToUpper();
+				document.SummaryProperties.Comments = settings.Comments;
 
 				// 2 (compressed) is stored as the base word count, and 8 (elevated privileges not
 				// required) is added only when InstallPrivileges is Highest, giving 10.
-				int msiVersion = 2;
+				int wordCount = 2;
 				if (settings.InstallPrivileges == Settings.InstallPrivilegesMode.Highest)
 				{
-					msiVersion += 8;
+					wordCount += 8;
 				}
-				o.SummaryProperties.WordCount = msiVersion;
+				document.SummaryProperties.WordCount = wordCount;
 
-				o.Save();
-				o.Close(false);
+				document.Save();
+				document.Close(false);
 
 				Console.WriteLine("Copy to destination...");
 				// The package goes to its destination only after all patching succeeded; a failure
@@ -541,15 +540,15 @@ settings.ExecutableScanPattern);
 
 		static string GetActionParameters(string action)
 		{
-			string f, p;
-			SplitAction(action, out f, out p);
-			return p;
+			string file, parameters;
+			SplitAction(action, out file, out parameters);
+			return parameters;
 		}
 		static string GetActionFile(string action)
 		{
-			string f, p;
-			SplitAction(action, out f, out p);
-			return f;
+			string file, parameters;
+			SplitAction(action, out file, out parameters);
+			return file;
 		}
 
 		/// <summary>
